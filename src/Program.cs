@@ -1025,9 +1025,9 @@ internal class Program
             // Bit 0 is inverted: instantaneous speed is present when the bit is clear. The unit is
             // 0.01 km/h, so raw 2550 gives 25.50 km/h.
             string speed = (flags & 0x0001) == 0 && reader.UnconsumedBufferLength >= 2 ? $"{reader.ReadUInt16() * 0.01:F2} km/h" : "-";
+            string avgSpeed = (flags & 0x0002) != 0 && reader.UnconsumedBufferLength >= 2 ? $"{reader.ReadUInt16() * 0.01:F2} km/h" : "-";
             // Cadence is in 0.5 rpm steps, so raw 180 gives 90.0 rpm.
-            string cadence = (flags & 0x0002) != 0 && reader.UnconsumedBufferLength >= 2 ? $"{reader.ReadUInt16() * 0.5:F1} rpm" : "-";
-            string avgSpeed = (flags & 0x0004) != 0 && reader.UnconsumedBufferLength >= 2 ? $"{reader.ReadUInt16() * 0.01:F2} km/h" : "-";
+            string cadence = (flags & 0x0004) != 0 && reader.UnconsumedBufferLength >= 2 ? $"{reader.ReadUInt16() * 0.5:F1} rpm" : "-";
             string avgCadence = (flags & 0x0008) != 0 && reader.UnconsumedBufferLength >= 2 ? $"{reader.ReadUInt16() * 0.5:F1} rpm" : "-";
 
             string distance = "-";
