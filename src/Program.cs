@@ -1076,12 +1076,10 @@ internal class Program
     {
         byte[] data = ToArray(buffer);
 
-        const byte OP_RESPONSE_CODE = 0x80;
-
         // A response is 0x80, then the request opcode, then the result code, and any bytes after
         // that are ignored. Shorter or different payloads never complete a waiter, so the request
         // they answer ends as a timeout.
-        if (data.Length < 3 || data[0] != OP_RESPONSE_CODE)
+        if (data.Length < 3 || data[0] != OpResponseCode)
         {
             UpdateStatusLine(controlStatusRow, "[Control Point] Unerwartete Antwort: " + ToHex(data));
             return;
