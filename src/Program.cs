@@ -1470,9 +1470,9 @@ internal class Program
         var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
         // The informational version's part before '+' is preferred, so "1.2.3+abc" gives "1.2.3".
         // Otherwise the assembly version is used, and the result is null if neither exists.
-        string? commit = Attribute.GetCustomAttribute(System.Reflection.Assembly.GetExecutingAssembly(), typeof(System.Reflection.AssemblyInformationalVersionAttribute))
+        string? informationalVersion = Attribute.GetCustomAttribute(System.Reflection.Assembly.GetExecutingAssembly(), typeof(System.Reflection.AssemblyInformationalVersionAttribute))
             is System.Reflection.AssemblyInformationalVersionAttribute { InformationalVersion: { Length: > 0 } v } ? v.Split('+')[0] : null;
-        return commit is not null ? commit : version?.ToString();
+        return informationalVersion is not null ? informationalVersion : version?.ToString();
     }
 
     private static void ShowHelp()
